@@ -838,3 +838,20 @@ public class EntityBehaviour : MonoBehaviour
 		entity.StopAction( this );
 	}
 };
+
+public static class Utils
+{
+	// The descendant of root with that name, searched depth first, or null.
+	public static Transform Find( Transform root, string name )
+	{
+		foreach( Transform child in root )
+		{
+			if( child.name == name )
+				return child;
+			var found = Find( child, name );
+			if( found )
+				return found;
+		}
+		return null;
+	}
+};
