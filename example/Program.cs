@@ -51,6 +51,7 @@ public static class Example
         });
         player = Host.Prefab("Player", go =>
         {
+            go.tag = "Player";
             var entity = go.AddComponent<Entity>();
             entity.canMove = true;
             entity.speechPrefab = speechBubble;
@@ -141,19 +142,31 @@ public static class Example
         Place(new GameObject("DevSpawn"), Vector3.zero);
         Character("Neighbour", new Vector3(0, 0, 3), 180);
 
-        var door = Place(new GameObject("Front Door", typeof(BoxCollider)), new Vector3(0, 0, -3));
+        Door("Front Door", new Vector3(0, 0, -3));
+        Portal("Garden Door", new Vector3(4, 0, 0), -90, roomPath, "Garden Door");
+    }
+
+    /// <summary>A door one unit wide that slides along its right axis.</summary>
+    public static Door Door(string name, Vector3 position)
+    {
+        var door = Place(new GameObject(name, typeof(BoxCollider)), position);
         door.GetComponent<BoxCollider>().center = new Vector3(0, 1, 0);
         door.GetComponent<BoxCollider>().size = new Vector3(1, 2, 0.2f);
-        door.AddComponent<Door>();
+        return door.AddComponent<Door>();
+    }
 
-        var exit = Place(new GameObject("Garden Door", typeof(BoxCollider)), new Vector3(4, 0, 0), -90);
+    /// <summary>An exit whose trigger spans two units across its forward axis.</summary>
+    public static ExitPortal Portal(string name, Vector3 position, float yaw, string destination, string door)
+    {
+        var exit = Place(new GameObject(name, typeof(BoxCollider)), position, yaw);
         var trigger = exit.GetComponent<BoxCollider>();
         trigger.isTrigger = true;
         trigger.center = new Vector3(0, 1, 0);
         trigger.size = new Vector3(2, 2, 0.5f);
         var portal = exit.AddComponent<ExitPortal>();
-        portal.destination = new SceneReference { ScenePath = roomPath };
-        portal.door = "Garden Door";
+        portal.destination = new SceneReference { ScenePath = destination };
+        portal.door = door;
+        return portal;
     }
 
     /// <summary>

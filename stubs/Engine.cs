@@ -445,7 +445,7 @@ namespace UnityEngine
         // [NonSerialized] or delegates.
         internal static bool Serialized(FieldInfo f)
         {
-            return !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsNotSerialized
+            return !f.IsStatic && !f.IsInitOnly && !f.IsLiteral && !f.IsDefined(typeof(NonSerializedAttribute))
                 && (f.IsPublic || f.IsDefined(typeof(SerializeField)))
                 && !typeof(Delegate).IsAssignableFrom(f.FieldType);
         }

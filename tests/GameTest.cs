@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 using Xunit;
+using Op = ScriptData.Opcode;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -12,13 +13,37 @@ using Xunit;
 /// </summary>
 public abstract class GameTest : IDisposable
 {
+    protected const ScriptData.StorageFlags External = ScriptData.StorageFlags.External;
     protected readonly List<string> errors = new List<string>();
     protected readonly string saveDir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid());
+    protected readonly Example.ScriptWriter script = new Example.ScriptWriter();
+    /// <summary>The player's symbol; function 0 begins by letting the player in.</summary>
+    protected readonly ushort player;
+
+    Action buildRoom;
+    string roomPath;
 
     protected GameTest()
     {
+        Reset();
+        player = script.Symbol("GameObject", "Player", External | ScriptData.StorageFlags.Dynamic);
+        script.Function("main");
+        script.Emit(Op.Enters, player);
+    }
+
+    public void Dispose()
+    {
+        Host.Reset();
+        Directory.Delete(saveDir, true);
+    }
+
+    /// <summary>Starts the game in a room with the test's script, a floor and a DevSpawn at the
+    /// origin, and runs until the room's Game has started.</summary>
+    void Reset()
+    {
         Host.Reset();
         Host.dataPath = saveDir;
+        Directory.CreateDirectory(saveDir);
         Application.logMessageReceived += (text, stack, type) =>
         {
             if (type != LogType.Log && type != LogType.Warning)
@@ -28,19 +53,51 @@ public abstract class GameTest : IDisposable
         Example.RegisterMaster();
     }
 
-    public void Dispose()
+    protected void Play(Action more = null, int frames = 3, string path = Example.roomPath)
     {
-        Host.Reset();
-        Directory.Delete(saveDir, true);
+        roomPath = path;
+        buildRoom = () =>
+        {
+            Example.AddGame(script.data);
+            Example.Floor();
+            new GameObject("DevSpawn");
+            more?.Invoke();
+        };
+        Restart(frames, false);
     }
 
-    /// <summary>Registers the room, starts the game and runs until the room's Game has started.</summary>
-    protected void Play(Action buildRoom, int frames = 3)
+    /// <summary>Starts the game again on the same save, as a second run does.</summary>
+    protected void Restart(int frames = 3, bool reset = true)
     {
-        Host.RegisterScene(Example.roomPath, buildRoom);
+        if (reset)
+            Reset();
+        Host.RegisterScene(roomPath, buildRoom);
         Host.Start();
         Host.RunFrames(frames);
     }
+
+    protected ushort Object(string name) { return script.Symbol("GameObject", name, External); }
+    protected ushort Item(string name) { return script.Symbol("Item", name, External); }
+    protected ushort Var(string name) { return script.Symbol("Variable", name, ScriptData.StorageFlags.Local); }
+
+    protected static float Saved(string name)
+    {
+        return SaveGame.current.vars.TryGetValue(name, out var value) ? value : -1;
+    }
+
+    /// <summary>An entity that walks and waits for the scripts.</summary>
+    protected static Entity Walker(string name, Vector3 position, float yaw = 0)
+    {
+        var entity = Example.Character(name, position, yaw);
+        entity.canMove = true;
+        entity.gameObject.AddComponent<WalkToPoint>().enabled = false;
+        entity.gameObject.AddComponent<WaitDuration>().enabled = false;
+        return entity;
+    }
+
+    protected static Entity The(string name) { return GameObject.Find(name).GetComponent<Entity>(); }
+    protected static Entity Player { get { return PlayerControl.current.entity; } }
+    protected static int Coins(Entity entity) { return entity.GetItemCount(Game.game.inventoryDatabase.Find("Coin")); }
 
     protected static void Frames(int count) { Host.RunFrames(count); }
 
@@ -50,5 +107,10 @@ public abstract class GameTest : IDisposable
         Host.RunFrames(1);
     }
 
-    protected static GameObject Find(string name) { return GameObject.Find(name); }
+    protected static void Walk(string axis, float value, int frames)
+    {
+        Host.SetAxis(axis, value);
+        Host.RunFrames(frames);
+        Host.SetAxis(axis, 0);
+    }
 }
