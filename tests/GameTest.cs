@@ -96,10 +96,18 @@ public abstract class GameTest : IDisposable
     }
 
     protected static Entity The(string name) { return GameObject.Find(name).GetComponent<Entity>(); }
-    protected static Entity Player { get { return PlayerControl.current.entity; } }
+    protected static Entity Player { get { return The("Player"); } }
     protected static int Coins(Entity entity) { return entity.GetItemCount(Game.game.inventoryDatabase.Find("Coin")); }
 
     protected static void Frames(int count) { Host.RunFrames(count); }
+
+    /// <summary>Runs frames until the condition holds, at most max of them.</summary>
+    protected static bool Until(Func<bool> condition, int max)
+    {
+        for (int i = 0; i < max && !condition(); ++i)
+            Host.RunFrames(1);
+        return condition();
+    }
 
     protected static void Press(string button)
     {
