@@ -49,18 +49,21 @@ public static class Example
             go.AddComponent<Renderer>();
             go.AddComponent<Pickup>();
         });
-        player = Host.Prefab("Player", go =>
-        {
-            go.tag = "Player";
-            var entity = go.AddComponent<Entity>();
-            entity.canMove = true;
-            entity.speechPrefab = speechBubble;
-            var capsule = go.AddComponent<CapsuleCollider>();
-            capsule.center = new Vector3(0, 1, 0);
-            go.AddComponent<PlayerControl>().sharedInventory = true;
-            go.AddComponent<WalkToPoint>().enabled = false;
-            go.AddComponent<WaitDuration>().enabled = false;
-        });
+        player = Host.Prefab("Player", BuildPlayer);
+    }
+
+    /// <summary>The player: an entity that can move, controlled by input, holding the save's
+    /// inventory, with templates for the scripts' walks and waits.</summary>
+    public static void BuildPlayer(GameObject go)
+    {
+        go.tag = "Player";
+        var entity = go.AddComponent<Entity>();
+        entity.canMove = true;
+        entity.speechPrefab = speechBubble;
+        go.AddComponent<CapsuleCollider>().center = new Vector3(0, 1, 0);
+        go.AddComponent<PlayerControl>().sharedInventory = true;
+        go.AddComponent<WalkToPoint>().enabled = false;
+        go.AddComponent<WaitDuration>().enabled = false;
     }
 
     public static void RegisterMaster()

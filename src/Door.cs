@@ -57,7 +57,7 @@ public class Door : MonoBehaviour
         }
 
         // Only an enabled player can unlock, and each contact that opens the door charges one key.
-        if (locked && control && control.enabled)
+        if (locked && !open && control && control.enabled)
         {
             if (entity.Pay(key, 1)) open = true;
         }

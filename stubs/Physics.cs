@@ -205,6 +205,7 @@ namespace UnityEngine
                     body.Integrate(dt);
 
             var colliders = ActiveColliders();
+            var present = new HashSet<Collider>(colliders);
             var bodies = colliders.ConvertAll(c => c.attachedRigidbody);
             var nowTouching = new Dictionary<(Collider, Collider), Collision[]>();
             var nowTriggering = new HashSet<(Collider, Collider)>();
@@ -225,8 +226,9 @@ namespace UnityEngine
 
             foreach (var pair in nowTriggering)
                 Report(pair.Item1, pair.Item2, triggering.Contains(pair) ? "OnTriggerStay" : "OnTriggerEnter");
+            // A collider that was switched off, deactivated or destroyed gets no exit.
             foreach (var pair in triggering)
-                if (!nowTriggering.Contains(pair) && pair.Item1 && pair.Item2)
+                if (!nowTriggering.Contains(pair) && present.Contains(pair.Item1) && present.Contains(pair.Item2))
                     Report(pair.Item1, pair.Item2, "OnTriggerExit");
             foreach (var pair in nowTouching)
             {
@@ -235,7 +237,7 @@ namespace UnityEngine
                 Engine.Send(pair.Key.Item2.gameObject, message, pair.Value[1]);
             }
             foreach (var pair in touching)
-                if (!nowTouching.ContainsKey(pair.Key) && pair.Key.Item1 && pair.Key.Item2)
+                if (!nowTouching.ContainsKey(pair.Key) && present.Contains(pair.Key.Item1) && present.Contains(pair.Key.Item2))
                 {
                     Engine.Send(pair.Key.Item1.gameObject, "OnCollisionExit", pair.Value[0]);
                     Engine.Send(pair.Key.Item2.gameObject, "OnCollisionExit", pair.Value[1]);

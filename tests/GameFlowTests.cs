@@ -97,7 +97,7 @@ public class GameFlowTests : GameTest
     [Fact]
     public void TheGameSavesAnEncryptedFileThatTheNextStartLoads()
     {
-        ushort met = Var("met"), coin = Item("Coin");
+        ushort met = Var("met"), coin = ItemNamed("Coin");
         script.Emit(Op.Receives, player, 2f, coin);
         script.Emit(Op.DefSaved, met);
         script.Emit(Op.SetVar, met);
@@ -148,7 +148,7 @@ public class GameFlowTests : GameTest
     [Fact]
     public void AnExitIgnoresAPlayerThatAScriptWalksThroughIt()
     {
-        ushort spot = Object("Spot");
+        ushort spot = Named("Spot");
         script.Emit(Op.WalksTo, player, spot);
         script.Emit(Op.Return);
         Play(() =>

@@ -21,6 +21,8 @@ public abstract class GameTest : IDisposable
     protected readonly ushort player;
 
     Action buildRoom;
+    /// <summary>The room's Game, while the room is built and after.</summary>
+    protected Game game;
     string roomPath;
 
     protected GameTest()
@@ -58,7 +60,7 @@ public abstract class GameTest : IDisposable
         roomPath = path;
         buildRoom = () =>
         {
-            Example.AddGame(script.data);
+            game = Example.AddGame(script.data);
             Example.Floor();
             new GameObject("DevSpawn");
             more?.Invoke();
@@ -76,8 +78,8 @@ public abstract class GameTest : IDisposable
         Host.RunFrames(frames);
     }
 
-    protected ushort Object(string name) { return script.Symbol("GameObject", name, External); }
-    protected ushort Item(string name) { return script.Symbol("Item", name, External); }
+    protected ushort Named(string name) { return script.Symbol("GameObject", name, External); }
+    protected ushort ItemNamed(string name) { return script.Symbol("Item", name, External); }
     protected ushort Var(string name) { return script.Symbol("Variable", name, ScriptData.StorageFlags.Local); }
 
     protected static float Saved(string name)

@@ -72,7 +72,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void SaysTypesALineInTheBoxHoldsTheCutsceneUntilClosedAndCaptionsFade()
     {
-        ushort neighbour = Object("Neighbour"), heard = Var("heard");
+        ushort neighbour = Named("Neighbour"), heard = Var("heard");
         script.Emit(Op.Says, neighbour, script.String("Hello there"), (byte)0);
         script.Emit(Op.SetVar, heard);
         script.Emit(Op.Says, neighbour, script.String("Bye"), (byte)ScriptData.DlgFlags.Caption);
@@ -102,7 +102,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void WalksToAndWaitsHoldTheScriptWhileHeadsForDoorsAndFocusDoNot()
     {
-        ushort walker = Object("Walker"), spot = Object("Spot"), door = Object("Door");
+        ushort walker = Named("Walker"), spot = Named("Spot"), door = Named("Door");
         ushort arrived = Var("arrived"), waited = Var("waited"), headed = Var("headed");
         script.Emit(Op.WalksTo, walker, spot);
         script.Emit(Op.SetVar, arrived);
@@ -132,7 +132,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void ReceivesHasAndDropsGiveThePlayerItems()
     {
-        ushort neighbour = Object("Neighbour"), coin = Item("Coin"), rich = Var("rich");
+        ushort neighbour = Named("Neighbour"), coin = ItemNamed("Coin"), rich = Var("rich");
         script.Emit(Op.Receives, player, 2f, coin);
         script.Emit(Op.PushVar, player);
         script.Emit(Op.Has, 2f, coin);
@@ -151,7 +151,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void StartsRunsAFunctionInTheBackgroundUntilStops()
     {
-        ushort walker = Object("Walker"), coin = Item("Coin");
+        ushort walker = Named("Walker"), coin = ItemNamed("Coin");
         ushort loop = script.Symbol("Function", "loop", ScriptData.StorageFlags.Local);
         script.Emit(Op.DefFn, loop, (ushort)1);
         script.Emit(Op.Starts, loop);
@@ -174,7 +174,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void SeeingAndUsingStartTheirConditionsAndBindPointsTheScriptAtAnotherObject()
     {
-        ushort neighbour = Object("Neighbour"), coin = Item("Coin"), seen = Var("seen");
+        ushort neighbour = Named("Neighbour"), coin = ItemNamed("Coin"), seen = Var("seen");
         script.Emit(Op.Return);
         ushort sees = script.Function("sees");
         script.Emit(Op.SetVar, seen);
@@ -197,7 +197,7 @@ public class ScriptTests : GameTest
     [Fact]
     public void AConditionRunsOnlyForItsOwnVerbSubjectAndObjectAndNotDuringACutscene()
     {
-        ushort neighbour = Object("Neighbour"), coin = Item("Coin");
+        ushort neighbour = Named("Neighbour"), coin = ItemNamed("Coin");
         script.Emit(Op.Waits, player, 1f);
         script.Emit(Op.Return);
         ushort uses = script.Function("uses");
