@@ -197,11 +197,11 @@ public class ScriptTests : GameTest
     [Fact]
     public void AConditionRunsOnlyForItsOwnVerbSubjectAndObjectAndNotDuringACutscene()
     {
-        ushort neighbour = Named("Neighbour"), coin = ItemNamed("Coin");
+        ushort neighbour = Named("Neighbour"), used = Var("used");
         script.Emit(Op.Waits, player, 1f);
         script.Emit(Op.Return);
         ushort uses = script.Function("uses");
-        script.Emit(Op.Receives, player, 1f, coin);
+        script.Emit(Op.SetVar, used);
         script.Emit(Op.Return);
         script.Condition(Op.Uses, player, neighbour, uses);
         Play(() => Example.Character("Neighbour", new Vector3(0, 0, 3), 180));
@@ -211,8 +211,8 @@ public class ScriptTests : GameTest
         Game.UseEvent(it, me);
         Game.TootEvent(me, it);
         Game.UseEvent(me, null);
-        Assert.Equal(0, Coins(Player));
+        Assert.Equal(-1, Saved("used"));
         Game.UseEvent(me, it);
-        Assert.Equal(1, Coins(Player));
+        Assert.Equal(1, Saved("used"));
     }
 }
