@@ -11,22 +11,12 @@ public struct Vector2
     public Vector2(float x, float y) => (this.x, this.y) = (x, y);
 
     public static Vector2 zero => new Vector2(0f, 0f);
-    public static Vector2 one => new Vector2(1f, 1f);
     public float magnitude => MathF.Sqrt(x * x + y * y);
     public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
     public void Normalize() => this = normalized;
 
-    public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
-    public static Vector2 operator -(Vector2 a) => new Vector2(-a.x, -a.y);
-    public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
-    public static Vector2 operator *(float d, Vector2 a) => new Vector2(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
 }
 
 public struct Vector3
@@ -34,7 +24,6 @@ public struct Vector3
     public float x, y, z;
 
     public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
-    public Vector3(float x, float y) => (this.x, this.y, z) = (x, y, 0f);
 
     public float this[int index]
     {
@@ -55,7 +44,6 @@ public struct Vector3
     public static Vector3 one => new Vector3(1f, 1f, 1f);
     public static Vector3 up => new Vector3(0f, 1f, 0f);
     public static Vector3 down => new Vector3(0f, -1f, 0f);
-    public static Vector3 left => new Vector3(-1f, 0f, 0f);
     public static Vector3 right => new Vector3(1f, 0f, 0f);
     public static Vector3 forward => new Vector3(0f, 0f, 1f);
     public static Vector3 back => new Vector3(0f, 0f, -1f);
@@ -105,23 +93,6 @@ public struct Quaternion
 
     public static Quaternion Euler(float x, float y, float z) =>
         AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-
-    public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-    public Vector3 eulerAngles
-    {
-        get
-        {
-            Quaternion q = Norm(this);
-            float m00 = 1f - 2f * (q.y * q.y + q.z * q.z), m02 = 2f * (q.x * q.z + q.w * q.y);
-            float m10 = 2f * (q.x * q.y + q.w * q.z), m11 = 1f - 2f * (q.x * q.x + q.z * q.z), m12 = 2f * (q.y * q.z - q.w * q.x);
-            float m20 = 2f * (q.x * q.z - q.w * q.y), m22 = 1f - 2f * (q.x * q.x + q.y * q.y);
-            bool gimbalLock = MathF.Abs(m12) >= 0.999999f;
-            float ex = MathF.Asin(Math.Clamp(-m12, -1f, 1f));
-            float ey = gimbalLock ? MathF.Atan2(-m20, m00) : MathF.Atan2(m02, m22), ez = gimbalLock ? 0f : MathF.Atan2(m10, m11);
-            return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
-        }
-    }
 
     public static Quaternion AngleAxis(float angle, Vector3 axis)
     {
@@ -230,7 +201,6 @@ public struct Quaternion
         return n > 1e-12f ? new Quaternion(q.x / n, q.y / n, q.z / n, q.w / n) : identity;
     }
 
-    private static float Wrap(float degrees) => (degrees % 360f + 360f) % 360f;
 }
 
 public struct Matrix4x4
@@ -238,7 +208,6 @@ public struct Matrix4x4
     public float m00, m01, m02, m03, m10, m11, m12, m13, m20, m21, m22, m23, m30, m31, m32, m33;
 
     public static Matrix4x4 zero => new Matrix4x4();
-    public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
 
     public float this[int row, int column]
     {
@@ -275,9 +244,6 @@ public struct Matrix4x4
         };
     }
 
-    public static Matrix4x4 Translate(Vector3 vector) => TRS(vector, Quaternion.identity, Vector3.one);
-    public static Matrix4x4 Rotate(Quaternion q) => TRS(Vector3.zero, q, Vector3.one);
-    public static Matrix4x4 Scale(Vector3 vector) => TRS(Vector3.zero, Quaternion.identity, vector);
     public static Matrix4x4 LookAt(Vector3 from, Vector3 to, Vector3 up) => TRS(from, Quaternion.LookRotation(to - from, up), Vector3.one);
 
     public static bool Inverse3DAffine(Matrix4x4 input, ref Matrix4x4 result)
@@ -371,10 +337,8 @@ public static class Mathf
     public const float Deg2Rad = MathF.PI / 180f;
     public const float Rad2Deg = 180f / MathF.PI;
     public const float Epsilon = float.Epsilon;
-    public const float Infinity = float.PositiveInfinity;
 
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int value) => Math.Abs(value);
     public static float Sign(float f) => f >= 0f ? 1f : -1f;
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Pow(float f, float p) => MathF.Pow(f, p);
@@ -383,9 +347,7 @@ public static class Mathf
     public static float Cos(float f) => MathF.Cos(f);
     public static float Tan(float f) => MathF.Tan(f);
     public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-    public static float Acos(float f) => MathF.Acos(f);
     public static float Floor(float f) => MathF.Floor(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f);
     public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
     public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
@@ -393,14 +355,9 @@ public static class Mathf
     public static float Min(float a, float b) => a < b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
-    public static int Max(int a, int b) => a > b ? a : b;
     public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     public static float LerpUnclamped(float a, float b, float t) => a + (b - a) * t;
-    public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
-    public static bool Approximately(float a, float b) => Abs(b - a) < Max(1e-6f * Max(Abs(a), Abs(b)), Epsilon * 8f);
-    public static float Min(params float[] values) => values.Length == 0 ? 0f : System.Linq.Enumerable.Min(values);
-    public static float Max(params float[] values) => values.Length == 0 ? 0f : System.Linq.Enumerable.Max(values);
 
     public static float MoveTowards(float current, float target, float maxDelta) =>
         Abs(target - current) <= maxDelta ? target : current + Sign(target - current) * maxDelta;
@@ -412,15 +369,7 @@ public struct Rect
 
     public Rect(float x, float y, float width, float height) => (this.x, this.y, this.width, this.height) = (x, y, width, height);
 
-    public float xMin => x;
-    public float yMin => y;
-    public float xMax => x + width;
-    public float yMax => y + height;
     public Vector2 center => new Vector2(x + width * 0.5f, y + height * 0.5f);
-    public Vector2 size => new Vector2(width, height);
-    public Vector2 position => new Vector2(x, y);
-
-    public bool Contains(Vector2 point) => point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
 }
 
 public struct Bounds
@@ -431,9 +380,8 @@ public struct Bounds
 
     public Vector3 center { get => m_Center; set => m_Center = value; }
     public Vector3 size { get => m_Extents * 2f; set => m_Extents = value * 0.5f; }
-    public Vector3 extents { get => m_Extents; set => m_Extents = value; }
-    public Vector3 min { get => m_Center - m_Extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => m_Center + m_Extents; set => SetMinMax(min, value); }
+    public Vector3 min => m_Center - m_Extents;
+    public Vector3 max => m_Center + m_Extents;
 
     public void SetMinMax(Vector3 min, Vector3 max)
     {
@@ -449,18 +397,6 @@ public struct Bounds
 
     public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
 
-    public void Encapsulate(Bounds bounds)
-    {
-        Encapsulate(bounds.min);
-        Encapsulate(bounds.max);
-    }
-
-    public bool Intersects(Bounds b)
-    {
-        Vector3 lo = min, hi = max, blo = b.min, bhi = b.max;
-        return lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z;
-    }
-
     public override string ToString() => $"Center: {m_Center}, Extents: {m_Extents}";
 }
 
@@ -469,15 +405,9 @@ public struct Color
     public float r, g, b, a;
 
     public Color(float r, float g, float b, float a) => (this.r, this.g, this.b, this.a) = (r, g, b, a);
-    public Color(float r, float g, float b) => (this.r, this.g, this.b, a) = (r, g, b, 1f);
 
     public static Color black => new Color(0f, 0f, 0f, 1f);
     public static Color white => new Color(1f, 1f, 1f, 1f);
-    public static Color clear => new Color(0f, 0f, 0f, 0f);
-    public static Color red => new Color(1f, 0f, 0f, 1f);
-    public static Color green => new Color(0f, 1f, 0f, 1f);
-    public static Color blue => new Color(0f, 0f, 1f, 1f);
-    public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
 
     public override string ToString() => string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
 }

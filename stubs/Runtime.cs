@@ -20,11 +20,8 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float deltaTime { get { return inFixedStep ? fixedDeltaTime : frameDelta; } }
         public static float unscaledDeltaTime { get { return frameUnscaled; } }
-        public static float time { get { return (float)timeAsDouble; } }
-        public static float unscaledTime { get { return (float)realtimeAsDouble; } }
-        public static double timeAsDouble { get; private set; }
-        public static double realtimeAsDouble { get; private set; }
-        public static int frameCount { get { return Engine.frameCount; } }
+        internal static double timeAsDouble { get; private set; }
+        internal static double realtimeAsDouble { get; private set; }
 
         internal static void BeginFrame()
         {
@@ -81,9 +78,7 @@ namespace UnityEngine
     public static class Debug
     {
         public static void Log(object message) { Write(LogType.Log, message); }
-        public static void Log(object message, Object context) { Write(LogType.Log, message); }
         public static void LogWarning(object message) { Write(LogType.Warning, message); }
-        public static void LogWarning(object message, Object context) { Write(LogType.Warning, message); }
         public static void LogError(object message) { Write(LogType.Error, message); }
         public static void LogError(object message, Object context) { Write(LogType.Error, message); }
         public static void LogException(Exception exception) { Write(LogType.Exception, exception); }
