@@ -158,14 +158,14 @@ public static class Example
         return door.AddComponent<Door>();
     }
 
-    /// <summary>An exit whose trigger spans two units across its forward axis.</summary>
+    /// <summary>An exit whose trigger spans six units across its forward axis.</summary>
     public static ExitPortal Portal(string name, Vector3 position, float yaw, string destination, string door)
     {
         var exit = Place(new GameObject(name, typeof(BoxCollider)), position, yaw);
         var trigger = exit.GetComponent<BoxCollider>();
         trigger.isTrigger = true;
         trigger.center = new Vector3(0, 1, 0);
-        trigger.size = new Vector3(2, 2, 0.5f);
+        trigger.size = new Vector3(6, 2, 0.5f);
         var portal = exit.AddComponent<ExitPortal>();
         portal.destination = new SceneReference { ScenePath = destination };
         portal.door = door;
@@ -310,6 +310,8 @@ public static class Example
         foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects())
             if (root.activeInHierarchy)
                 Console.WriteLine("  " + root.name + " at " + root.transform.position);
+        if (UIWrangler.ui.inGameMenu.shown)
+            Console.WriteLine("  In-game menu shown: paused");
         var box = UIWrangler.ui.dialogueBox;
         if (box.gameObject.activeSelf)
             Console.WriteLine("  Dialogue box: " + box.textBox.text);
