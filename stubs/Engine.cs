@@ -40,16 +40,10 @@ namespace UnityEngine
         /// <summary>Runs the [RuntimeInitializeOnLoadMethod] methods, as the player does at launch.</summary>
         public static void Start()
         {
-            try { Assembly.Load("Assembly-CSharp"); } catch (Exception) { }
-            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                if (assembly.IsDynamic || assembly.FullName.StartsWith("System") || assembly.FullName.StartsWith("Microsoft"))
-                    continue;
-                foreach (var type in assembly.GetTypes())
-                    foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                        if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)))
-                            Engine.Invoke(method, null, new object[0]);
-            }
+            foreach (var type in Assembly.Load("Assembly-CSharp").GetTypes())
+                foreach (var method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (method.IsDefined(typeof(RuntimeInitializeOnLoadMethodAttribute)))
+                        Engine.Invoke(method, null, new object[0]);
         }
 
         public static void RunFrames(int count)
