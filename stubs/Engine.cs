@@ -54,7 +54,6 @@ namespace UnityEngine
 
         /// <summary>The button is down (and held) in the next frame only.</summary>
         public static void Press(string button) { Input.pressed.Add(button); }
-        public static void Hold(string button, bool held) { if (held) Input.held.Add(button); else Input.held.Remove(button); }
         public static void SetAxis(string axis, float value) { Input.axes[axis] = value; }
 
         public static string dataPath

@@ -56,11 +56,11 @@ namespace UnityEngine
 
     public static class Input
     {
-        internal static HashSet<string> pressed = new HashSet<string>(), held = new HashSet<string>();
+        internal static HashSet<string> pressed = new HashSet<string>();
         internal static Dictionary<string, float> axes = new Dictionary<string, float>();
 
         public static bool GetButtonDown(string buttonName) { return pressed.Contains(buttonName); }
-        public static bool GetButton(string buttonName) { return pressed.Contains(buttonName) || held.Contains(buttonName); }
+        public static bool GetButton(string buttonName) { return pressed.Contains(buttonName); }
         public static float GetAxisRaw(string axisName) { return axes.TryGetValue(axisName, out var value) ? value : 0; }
 
         internal static void EndFrame() { pressed.Clear(); }
@@ -68,7 +68,6 @@ namespace UnityEngine
         internal static void Reset()
         {
             pressed.Clear();
-            held.Clear();
             axes.Clear();
         }
     }
