@@ -159,7 +159,6 @@ namespace UnityEngine
         public Transform transform { get; internal set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject gameObject { get { return this; } }
 
         public GameObject(string name, params Type[] components)
         {
@@ -245,11 +244,6 @@ namespace UnityEngine
                     found.Add(t);
             for (int i = 0; i < go.transform.childCount; ++i)
                 Collect(go.transform.GetChild(i).gameObject, includeInactive, found);
-        }
-
-        public void SendMessage(string methodName, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            SendMessage(methodName, null, options);
         }
 
         public void SendMessage(string methodName, object value, SendMessageOptions options = SendMessageOptions.RequireReceiver)
