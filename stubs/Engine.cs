@@ -303,7 +303,7 @@ namespace UnityEngine
         {
             foreach (var mb in Running())
             {
-                if (!IsRunning(mb) || Method(mb.GetType(), name) == null)
+                if (Method(mb.GetType(), name) == null)
                     continue;
                 EnsureStarted(mb);
                 if (IsRunning(mb))
@@ -322,7 +322,6 @@ namespace UnityEngine
                 CallAll("FixedUpdate");
                 Physics.Step();
             }
-            Time.EndFixedSteps();
             Starts();
             CallAll("Update");
             RunCoroutines();

@@ -40,11 +40,6 @@ namespace UnityEngine
             return inFixedStep;
         }
 
-        internal static void EndFixedSteps()
-        {
-            inFixedStep = false;
-        }
-
         internal static void Reset()
         {
             frameDelta = frameUnscaled = 0;
