@@ -25,7 +25,31 @@ namespace UnityEngine
         public bool detectCollisions { get; set; } = true;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
-        public Vector3 centerOfMass { get; set; }
+        Vector3? setCenterOfMass;
+
+        // Until the code sets it: the middle of the body's own solid colliders, each weighed by its volume.
+        public Vector3 centerOfMass
+        {
+            get
+            {
+                if (setCenterOfMass.HasValue)
+                    return setCenterOfMass.Value;
+                var sum = Vector3.zero;
+                float total = 0;
+                foreach (var c in GetComponentsInChildren<Collider>())
+                {
+                    if (!c.enabled || c.isTrigger || c.attachedRigidbody != this)
+                        continue;
+                    c.LocalBox(out var center, out var size);
+                    var scale = c.transform.lossyScale;
+                    float volume = Mathf.Abs(c.LocalVolume() * scale.x * scale.y * scale.z);
+                    sum += c.transform.TransformPoint(center) * volume;
+                    total += volume;
+                }
+                return total > 0 ? transform.InverseTransformPoint(sum / total) : Vector3.zero;
+            }
+            set { setCenterOfMass = value; }
+        }
         public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
 
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -110,6 +134,8 @@ namespace UnityEngine
             center = Vector3.zero;
             size = Vector3.zero;
         }
+
+        internal virtual float LocalVolume() { return 0; }
     }
 
     public class BoxCollider : Collider
@@ -122,6 +148,8 @@ namespace UnityEngine
             center = this.center;
             size = this.size;
         }
+
+        internal override float LocalVolume() { return size.x * size.y * size.z; }
     }
 
     public class SphereCollider : Collider
@@ -134,6 +162,8 @@ namespace UnityEngine
             center = this.center;
             size = Vector3.one * radius * 2;
         }
+
+        internal override float LocalVolume() { return 4 / 3f * Mathf.PI * radius * radius * radius; }
     }
 
     public class CapsuleCollider : Collider
@@ -149,6 +179,8 @@ namespace UnityEngine
             size = Vector3.one * radius * 2;
             size[direction] = Mathf.Max(height, radius * 2);
         }
+
+        internal override float LocalVolume() { return Mathf.PI * radius * radius * (Mathf.Max(height, radius * 2) - radius * 2 / 3f); }
     }
 
     public struct ContactPoint

@@ -253,11 +253,11 @@ public class EntityTests : GameTest
         });
         Walk("Vertical", 1, 60);
         Frames(60);
-        var offset = Game.camera.transform.position - (Player.transform.position + Vector3.up * 2.5f);
+        var offset = Game.camera.transform.position - (Player.transform.position + Vector3.up * 3.5f);
         Assert.InRange(new Vector2(offset.x, offset.z).magnitude, 3.9f, 6.1f);
         Assert.InRange(offset.y, -0.1f, 0.1f);
         Walk("Camera X", 1, 30);
-        var turned = Game.camera.transform.position - (Player.transform.position + Vector3.up * 2.5f);
+        var turned = Game.camera.transform.position - (Player.transform.position + Vector3.up * 3.5f);
         Assert.InRange(Quaternion.Angle(Quaternion.identity, Quaternion.FromToRotation(new Vector3(offset.x, 0, offset.z), new Vector3(turned.x, 0, turned.z))), 40, 60);
     }
 
@@ -302,10 +302,10 @@ public class EntityTests : GameTest
             bobs.walkSettings = new Squishbobs.Settings();
             bobs.rollSettings = new Squishbobs.Settings();
         }, frames: 1);
-        // The engine would place the centre of mass in the capsule's middle.
-        model.parent.parent.GetComponent<Rigidbody>().centerOfMass = Vector3.up;
         float Height() { return (model.TransformPoint(Vector3.up) - model.position).magnitude; }
         Assert.True(Until(() => Height() < 0.9f, 120));
+        // Measured from the capsule's middle, the landing squashes to about 0.6, not to the 0.3 floor.
+        Assert.False(Until(() => Height() < 0.4f, 30));
         Assert.True(Until(() => Mathf.Abs(Height() - 1) < 0.01f, 180));
     }
 }
