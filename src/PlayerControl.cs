@@ -79,8 +79,7 @@ public class PlayerControl : EntityBehaviour {
         // Runs even during cutscenes and pause, so a HUD selection is carried at once.
         if (activeItem != UIWrangler.selectedItem) {
             activeItem = UIWrangler.selectedItem;
-            if (activeItem && activeItem.carried != Item.CarryMode.NotCarried)
-                entity.CarryObject(activeItem);
+            entity.CarryObject(activeItem && activeItem.carried != Item.CarryMode.NotCarried ? activeItem : null);
         }
 
         if (Game.inCutscene || UIWrangler.ui.gamePaused)

@@ -64,6 +64,9 @@ public class EntityTests : GameTest
         UIWrangler.selectedItem = Coin;
         Frames(1);
         Assert.Equal("Coin", Player.carrying.name);
+        Assert.True(Player.Pay(Coin, 1));
+        Frames(1);
+        Assert.False(Player.carrying);
         Walk("Vertical", -1, 30);
         Player.transform.position += Vector3.up * 2;
         Frames(2);
