@@ -241,8 +241,9 @@ public class CharacterAnimation : MonoBehaviour
             {
                 var localVel = transform.InverseTransformVector(body.velocity);
                 // The body's pitch follows the direction of travel; Atan2(z, y) is zero when
-                // moving straight up in local space.
-                rollAngle.goal = Mathf.Atan2(localVel.z, localVel.y);
+                // moving straight up in local space. The goal is taken the short way round from
+                // the current angle, so the wrap below can't turn it into a full turn.
+                rollAngle.goal = rollAngle.value + Mathf.Repeat(Mathf.Atan2(localVel.z, localVel.y) - rollAngle.value + Mathf.PI, pi2) - Mathf.PI;
                 rollBlend.goal = 0.0f;
                 pivotHeight.goal = body.centerOfMass.y;
                 if (entity.groundDist < 0.2f || !entity.isRolling)

@@ -290,6 +290,15 @@ public class EntityTests : GameTest
         entity.Roll(entity.transform.forward * 3);
         var rootBone = Utils.Find(entity.transform, "Root");
         Assert.True(Until(() => Quaternion.Angle(Quaternion.identity, rootBone.localRotation) > 90, 60));
+        Assert.True(Until(() => !entity.isRolling, 240));
+        // Rolling higher than swanDiveHeight dives: the rig pitches with the fall and doesn't spin.
+        entity.transform.position += Vector3.up * 3;
+        Frames(2);
+        entity.Roll(entity.transform.forward * 3);
+        var last = rootBone.localRotation;
+        float fastest = 0;
+        Assert.True(Until(() => (fastest = Mathf.Max(fastest, Quaternion.Angle(last, last = rootBone.localRotation))) >= 0 && entity.groundDist < 0.2f, 120));
+        Assert.InRange(fastest, 0, 30);
     }
 
     [Fact]
