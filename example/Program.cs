@@ -1,6 +1,6 @@
 // The start: does the engine's part of starting the game and no more. It registers with the
-// stand-in engine the two scenes that Game loads (Master and the first room, which the engine's
-// editor would have made) and the Resources prefabs that the code loads by name, runs Game's
+// stand-in engine the scenes that Game loads (Master, the first room and the garden behind it,
+// which the engine's editor would have made) and the Resources prefabs that the code loads by name, runs Game's
 // startup and then frames, and turns typed lines into input.
 using System;
 using System.Collections.Generic;
@@ -14,15 +14,17 @@ using Op = ScriptData.Opcode;
 public static class Example
 {
     public const string roomPath = "Assets/Scenes/Tulip/Florin's House.unity";
+    public const string gardenPath = "Assets/Scenes/Tulip/Garden.unity";
 
-    public static GameObject player, coin, heart, speechBubble, indoorCamera;
+    public static GameObject player, coin, heart, speechBubble, indoorCamera, outdoorCamera;
 
-    /// <summary>Registers the prefabs, Master and the first room.</summary>
+    /// <summary>Registers the prefabs, Master, the first room and the garden.</summary>
     public static void Register()
     {
         RegisterPrefabs();
         RegisterMaster();
         Host.RegisterScene(roomPath, BuildRoom);
+        Host.RegisterScene(gardenPath, BuildGarden);
     }
 
     public static void RegisterPrefabs()
@@ -32,6 +34,11 @@ public static class Example
         {
             go.AddComponent<Camera>();
             go.AddComponent<GameCamera>().lockAngle = true;
+        });
+        outdoorCamera = Host.Prefab("Outdoor Camera", go =>
+        {
+            go.AddComponent<Camera>();
+            go.AddComponent<GameCamera>();
         });
         heart = Host.Prefab("Heart", go =>
         {
@@ -146,7 +153,20 @@ public static class Example
         Character("Neighbour", new Vector3(0, 0, 3), 180);
 
         Door("Front Door", new Vector3(0, 0, -3));
-        Portal("Garden Door", new Vector3(4, 0, 0), -90, roomPath, "Garden Door");
+        Portal("Garden Door", new Vector3(4, 0, 0), -90, gardenPath, "House Door");
+    }
+
+    /// <summary>The garden: outdoors, a floor and the way back into the house.</summary>
+    static void BuildGarden()
+    {
+        var script = new ScriptWriter();
+        ushort playerSym = script.Symbol("GameObject", "Player", ScriptData.StorageFlags.External | ScriptData.StorageFlags.Dynamic);
+        script.Function("main");
+        script.Emit(Op.Enters, playerSym);
+        script.Emit(Op.Return);
+        AddGame(script.data).outdoors = true;
+        Floor();
+        Portal("House Door", new Vector3(0, 0, 4), 180, roomPath, "Garden Door");
     }
 
     /// <summary>A door one unit wide that slides along its right axis.</summary>
@@ -305,16 +325,16 @@ public static class Example
         Application.Quit();
     }
 
+    /// <summary>Prints what is loaded: with no Master scene, no UI.</summary>
     static void Look()
     {
         foreach (var root in UnityEngine.SceneManagement.SceneManager.GetActiveScene().GetRootGameObjects())
             if (root.activeInHierarchy)
                 Console.WriteLine("  " + root.name + " at " + root.transform.position);
-        if (UIWrangler.ui.inGameMenu.shown)
+        if (UIWrangler.ui && UIWrangler.ui.inGameMenu.shown)
             Console.WriteLine("  In-game menu shown: paused");
-        var box = UIWrangler.ui.dialogueBox;
-        if (box.gameObject.activeSelf)
-            Console.WriteLine("  Dialogue box: " + box.textBox.text);
+        if (UIWrangler.ui && UIWrangler.ui.dialogueBox.gameObject.activeSelf)
+            Console.WriteLine("  Dialogue box: " + UIWrangler.ui.dialogueBox.textBox.text);
         foreach (var item in SaveGame.current.inventory)
             Console.WriteLine("  Inventory: " + item.Key + " " + item.Value.count);
     }

@@ -243,11 +243,6 @@ public class EntityTests : GameTest
     [Fact]
     public void TheOutdoorCameraFollowsOnARingAndOrbitsWithCameraX()
     {
-        Host.Prefab("Outdoor Camera", go =>
-        {
-            go.AddComponent<Camera>();
-            go.AddComponent<GameCamera>();
-        });
         script.Emit(Op.Return);
         Play(() =>
         {
