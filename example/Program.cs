@@ -1,7 +1,7 @@
 // The start: does the engine's part of starting the game and no more. It registers with the
 // stand-in engine the scenes that Game loads (Master, the first room and the garden behind it,
-// which the engine's editor would have made) and the Resources prefabs that the code loads by name, runs Game's
-// startup and then frames, and turns typed lines into input.
+// which the engine's editor would have made) and the Resources prefabs that the code loads by
+// name, runs Game's startup and then frames, and turns typed lines into input.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,7 +16,7 @@ public static class Example
     public const string roomPath = "Assets/Scenes/Tulip/Florin's House.unity";
     public const string gardenPath = "Assets/Scenes/Tulip/Garden.unity";
 
-    public static GameObject player, coin, heart, speechBubble, indoorCamera, outdoorCamera;
+    public static GameObject player, coin, heart, speechBubble;
 
     /// <summary>Registers the prefabs, Master, the first room and the garden.</summary>
     public static void Register()
@@ -30,12 +30,12 @@ public static class Example
     public static void RegisterPrefabs()
     {
         speechBubble = Host.Prefab("Speech Bubble", go => go.AddComponent<TextMeshProUGUI>());
-        indoorCamera = Host.Prefab("Indoor Camera", go =>
+        Host.Prefab("Indoor Camera", go =>
         {
             go.AddComponent<Camera>();
             go.AddComponent<GameCamera>().lockAngle = true;
         });
-        outdoorCamera = Host.Prefab("Outdoor Camera", go =>
+        Host.Prefab("Outdoor Camera", go =>
         {
             go.AddComponent<Camera>();
             go.AddComponent<GameCamera>();

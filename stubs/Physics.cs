@@ -40,7 +40,7 @@ namespace UnityEngine
                 {
                     if (!c.enabled || c.isTrigger || c.attachedRigidbody != this)
                         continue;
-                    c.LocalBox(out var center, out var size);
+                    c.LocalBox(out var center, out _);
                     var scale = c.transform.lossyScale;
                     float volume = Mathf.Abs(c.LocalVolume() * scale.x * scale.y * scale.z);
                     sum += c.transform.TransformPoint(center) * volume;
