@@ -173,7 +173,7 @@ public class GameCamera : MonoBehaviour {
             Quaternion adjRot = Quaternion.AngleAxis(-horiz * deltaTime * adjustSpeed, Vector3.up);
             targetPos = RotateAroundOrigin(targetAvgPos, targetPos, adjRot);
             transform.position = RotateAroundOrigin(targetAvgPos, transform.position, adjRot);
-            transform.rotation = transform.rotation * adjRot;
+            transform.rotation = adjRot * transform.rotation;
         }
 
         // Allways keep the camera untilted
