@@ -189,8 +189,9 @@ public class Entity : MonoBehaviour
 		}
 		set
 		{
-			// Clamped to 0..capacity, so a capacity of 0 always forces health to 0.
-			inventory[ "Heart" ].count = Mathf.Clamp(value, 0, inventory[ "Heart" ].capacity);
+			// Clamped to 0..capacity; a capacity of 0 or less means unlimited, as in Award.
+			int capacity = inventory[ "Heart" ].capacity;
+			inventory[ "Heart" ].count = Mathf.Clamp(value, 0, capacity > 0 ? capacity : int.MaxValue);
 		}
 	}
 
