@@ -39,8 +39,8 @@ public abstract class GameTest : IDisposable
         Directory.Delete(saveDir, true);
     }
 
-    /// <summary>Starts the game in a room with the test's script, a floor and a DevSpawn at the
-    /// origin, and runs until the room's Game has started.</summary>
+    /// <summary>Resets the engine, points the saves at the test's folder, collects the errors
+    /// logged and registers the start's prefabs and Master UI.</summary>
     void Reset()
     {
         Host.Reset();
@@ -55,6 +55,8 @@ public abstract class GameTest : IDisposable
         Example.RegisterMaster();
     }
 
+    /// <summary>Starts the game in a room with the test's script, a floor and a DevSpawn at the
+    /// origin, and runs until the room's Game has started.</summary>
     protected void Play(Action more = null, int frames = 3, string path = Example.roomPath)
     {
         roomPath = path;
