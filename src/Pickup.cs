@@ -56,11 +56,10 @@ public class Pickup : MonoBehaviour {
 
         // Compute velocities
         float g = Physics.gravity.y;
-        float time = ejectTime;
         float dy = (initialTarget.y - initialSource.y);
         // Same ballistic solve as Jump: equal start and end heights with ejectTime 1 give 4.905
         // m/s upward.
-        ejectYVel = (dy - 0.5f * g * time * time) / time;
+        ejectYVel = (dy - 0.5f * g * ejectTime * ejectTime) / ejectTime;
 
         StartCoroutine(Eject());
     }
@@ -89,8 +88,6 @@ public class Pickup : MonoBehaviour {
             // After landing, the pickup stays still for lifeTime - flashTime and then blinks for
             // flashTime: 10 and 2 give 8 s, then 2 s of blinking.
             yield return new WaitForSeconds(lifeTime - flashTime);
-
-            Color c = rend.material.color;
 
             float cycle = 1.0f / flashHZ;
             // Each cycle lasts 1/flashHZ: 12 Hz over 2 s gives 24 blinks.

@@ -16,7 +16,6 @@ public class ScriptVM
 
 		public T WaitFor<T>(GameObject owner) where T : EntityBehaviour
 		{
-			var type = typeof(T);
 			var ent = owner.GetComponent<Entity>();
 			if (!ent) Debug.LogError(owner.name + " is not an entity.", owner);
 			var ret = ent.StartAction<T>();
@@ -192,8 +191,7 @@ public class ScriptVM
 			case ScriptData.Opcode.DefFn: {
 				var i = thread.Word();
 				var j = thread.Word();
-				object fn = data.functions[j];
-				globals[i] = fn;
+				globals[i] = data.functions[j];
 				break;
 			}
 			case ScriptData.Opcode.DefSaved: {

@@ -257,7 +257,7 @@ public class Entity : MonoBehaviour
 	public void Disguise( Disguise disguise )
 	{
 		Debug.Log(gameObject.name+" disguised as "+disguise.disguiseAs.name+".");
-		GameObject disguisedAs = Instantiate(disguise.disguiseAs) as GameObject;
+		GameObject disguisedAs = Instantiate(disguise.disguiseAs);
 		disguisedAs.name = disguise.disguiseAs.name;
 		disguisedAs.transform.SetPositionAndRotation(transform.position, transform.rotation);
 		// The original is only deactivated, not destroyed; the clone keeps a reference back to it
@@ -288,7 +288,7 @@ public class Entity : MonoBehaviour
 		}
 		if( !prefab )
 			return;
-		GameObject g = Instantiate(prefab.gameObject) as GameObject;
+		GameObject g = Instantiate(prefab.gameObject);
 		g.name = prefab.name;
 		carrying = g.GetComponent<Item>();
 		Transform hand = Utils.Find(transform, "Hand_R_end");

@@ -20,14 +20,8 @@ namespace UnityEngine
 
     public class AudioListener : Behaviour { }
 
-    public class Material
-    {
-        public Color color { get; set; } = Color.white;
-    }
-
     public class Renderer : Component
     {
         [field: SerializeField] public bool enabled { get; set; } = true;
-        public Material material { get; set; } = new Material();
     }
 }
