@@ -348,8 +348,6 @@ public class CharacterAnimation : MonoBehaviour
         // body its follow-through sway.
         var lookRotation = Quaternion.FromToRotation(Vector3.up, wobbledLocal);
 
-        PlayerControl control = GetComponent<PlayerControl>();
-
         // Calculate the pose we should be in.
         var walkPose = CalcWalk();
         var rollPose = CalcRoll();
@@ -439,10 +437,10 @@ public class CharacterAnimation : MonoBehaviour
         tfChest.Set(pose.chest);
 
         // Find the carried item.
-        Item first = entity.carrying;
-        if (first)
+        Item carried = entity.carrying;
+        if (carried)
         {
-            tfCarrying.tf = first.transform;
+            tfCarrying.tf = carried.transform;
             // The carried item is snapped to its parent's origin every frame so only the pose
             // rotation places it.
             tfCarrying.tf.localPosition = Vector3.zero;

@@ -49,15 +49,15 @@ public class Jump : EntityBehaviour {
             }
 
             float mix = time / duration;
-            Vector3 newPos2 = Vector3.Lerp(oldPos, newPos, mix);
-            Quaternion newRot2 = Quaternion.Slerp(oldRot, newRot, mix);
+            Vector3 pathPos = Vector3.Lerp(oldPos, newPos, mix);
+            Quaternion pathRot = Quaternion.Slerp(oldRot, newRot, mix);
 
             float g = Physics.gravity.y;
             float height = initVelocity * time + 0.5f * g * time * time;
-            newPos2.y = oldPos.y + height;
+            pathPos.y = oldPos.y + height;
 
             // Apply angles along the path
-            transform.SetPositionAndRotation(newPos2 - newRot2 * centerOfMass, newRot2);
+            transform.SetPositionAndRotation(pathPos - pathRot * centerOfMass, pathRot);
         }
 
         if (!jumping) {

@@ -81,14 +81,14 @@ public class Squishbobs : MonoBehaviour
 		public void MoveTransform(Collider coll) {
 			var world = FurthestPointOnColliderAlongDir(coll, -plane);
 			// Remaining length fraction: 1 at rest, lower when compressed.
-			float range = (this.range + offset)/this.range;;
+			float fraction = (range + offset)/range;
 			// At rest d is 0.5 + 0.5 = 1; at fraction 0.5 it is about 1.21, widening the body as
 			// it flattens.
-			float d = 0.5f + Mathf.Pow(2f, -range);
+			float d = 0.5f + Mathf.Pow(2f, -fraction);
 			if (!settings.preserveVolume) d = 1f;
 			squisher.SetPositionAndRotation(world, Quaternion.LookRotation(plane));
 			squisher.localScale = Vector3.one;
-			nextScale = new Vector3(d, d, range);
+			nextScale = new Vector3(d, d, fraction);
 		}
 
 		public void ApplyScale() {
