@@ -670,8 +670,8 @@ public class Entity : MonoBehaviour
 	void TrackCamera()
 	{
 		var camera	= Game.camera;
-		// Reads as: a camera target, a speaker, or the active player.
-		bool shouldBeInList = !( !cameraTarget && !isSpeaking ) || (pc && pc.enabled);
+		// A camera target, a speaker, or the active player.
+		bool shouldBeInList = cameraTarget || isSpeaking || (pc && pc.enabled);
 		// camera will not track targets it was spawned into, so exception is needed
 		if( camera.transform == transform.parent )
 			shouldBeInList = false;
