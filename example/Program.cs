@@ -288,7 +288,7 @@ public static class Example
         }
     }
 
-    static readonly string[] axes = { "Horizontal", "Vertical", "Camera X", "Camera Y" };
+    static readonly string[] axes = { "Horizontal", "Vertical", "Camera X" };
 
     /// <summary>
     /// Lines on standard input: a button name (Fire1, Fire2, Menu) presses it for one frame; an

@@ -141,7 +141,6 @@ public class GameCamera : MonoBehaviour {
         float deltaTime = UIWrangler.deltaTime;
 
         float horiz = Input.GetAxisRaw("Camera X");
-        float vert = Input.GetAxisRaw("Camera Y");
 
         Vector3 targetAvgPos = UpdateTarget();
 
